@@ -378,6 +378,9 @@ public class GameNetworkManager : MonoBehaviour
         // Republishing the client id triggers OnLobbyMemberDataChanged on every member, which
         // refreshes their mapping.
         CurrentLobby.Value.SetMemberData("clientId", clientId.ToString());
+
+        // The client's own player; the host's is spawned in OnServerStarted.
+        SpawnPlayerRpc(clientId);
     }
 
     /*
@@ -507,6 +510,8 @@ public class GameNetworkManager : MonoBehaviour
     {
         if (NetworkManager.Singleton.LogLevel == LogLevel.Developer)
             Debug.Log("[UNET] Server Started", this);
+
+        SpawnPlayerRpc(NetworkManager.Singleton.LocalClientId);
     }
 
 
