@@ -55,7 +55,7 @@ namespace UnityEngine
             GameObject copy = new GameObject(original.name, parent);
             foreach (Component component in original.components.Where(c => !(c is Transform)))
             {
-                Component added = copy.Add((Component)Activator.CreateInstance(component.GetType()), false);
+                Component added = copy.Add((Component)Activator.CreateInstance(component.GetType()));
                 for (Type type = component.GetType(); type.IsSubclassOf(typeof(MonoBehaviour)); type = type.BaseType)
                     foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         if (field.IsPublic || field.IsDefined(typeof(SerializeField)))
@@ -86,13 +86,17 @@ namespace UnityEngine
             parent?.children.Add(transform);
         }
 
-        public T AddComponent<T>() where T : Component, new() => (T)Add(new T(), true);
+        public T AddComponent<T>() where T : Component, new()
+        {
+            T component = (T)Add(new T());
+            Application.Wake(component);
+            return component;
+        }
 
-        internal Component Add(Component component, bool wake)
+        internal Component Add(Component component)
         {
             component.gameObject = this;
             components.Add(component);
-            if (wake) Application.Wake(component);
             return component;
         }
 
