@@ -47,6 +47,12 @@ public class GameNetworkManager : MonoBehaviour
 
         NetworkManager.Singleton.StartHost();
         CurrentLobby = await SteamMatchmaking.CreateLobbyAsync(maxMembers);
+        // OnLobbyCreated logs the failure; the host does not run without a lobby.
+        if (CurrentLobby == null)
+        {
+            NetworkManager.Singleton.Shutdown();
+            return;
+        }
 
         buttonCanvas.alpha = 0;
 
@@ -285,7 +291,7 @@ public class GameNetworkManager : MonoBehaviour
         {
             Debug.Log("Found Old Data Slot");
             SetPlayerData(cardToFill, playerNetworkData, _friend);
-            return playerNetworkData;
+            return cardToFill;
         }
 
         // New card UI: the text and avatar are looked up as the first matching child components of
@@ -421,14 +427,18 @@ public class GameNetworkManager : MonoBehaviour
         if (NetworkManager.Singleton.LogLevel == LogLevel.Error)
             Debug.LogError("[UNET] Failed to start Client", this);
         buttonCanvas.alpha = 1;
+        NetworkManager.Singleton.OnClientConnectedCallback -= OnClientConnected;
+        NetworkManager.Singleton.OnClientDisconnectCallback -= OnClientDisconnected;
     }
 
     public void Disconnect()
     {
         if (NetworkManager.Singleton.LogLevel == LogLevel.Developer)
             Debug.Log("Disconnect Called", this);
-        // Leaves the Steam lobby and clears local player data before shutting down Netcode.
+        // Leaves the Steam lobby, destroys the player cards and clears local player data before
+        // shutting down Netcode.
         CurrentLobby?.Leave();
+        foreach (PlayerNetworkData data in playerData) Destroy(data.playerCard);
         playerData.Clear();
         buttonCanvas.alpha = 1;
 

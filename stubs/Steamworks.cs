@@ -53,11 +53,14 @@ namespace Steamworks
         public static Action<Lobby, Friend> OnLobbyMemberLeave;
         public static Action<Lobby, Friend> OnLobbyMemberDataChanged;
         private static ulong lobbiesCreated;
+        // What Steam answers the next creation; anything but OK gives no lobby.
+        public static Result CreateResult = Result.OK;
 
         public static Task<Lobby?> CreateLobbyAsync(int maxMembers)
         {
             Lobby lobby = new Lobby(++lobbiesCreated, maxMembers);
-            OnLobbyCreated?.Invoke(Result.OK, lobby);
+            OnLobbyCreated?.Invoke(CreateResult, lobby);
+            if (CreateResult != Result.OK) return Task.FromResult<Lobby?>(null);
             OnLobbyEntered?.Invoke(lobby);
             return Task.FromResult<Lobby?>(lobby);
         }

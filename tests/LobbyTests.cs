@@ -82,12 +82,17 @@ public class LobbyTests : IDisposable
     [Fact]
     public void CreatedLobbyPointsGameServerAtOwnerUnlessItFailed()
     {
-        Lobby lobby = Host();
+        Host();
         Assert.Contains("[Steam] Game Joined", log.ToString());
+        scene.Lobby.Disconnect();
 
         scene.Network.LogLevel = LogLevel.Error;
-        SteamMatchmaking.OnLobbyCreated(Result.Fail, lobby);
+        SteamMatchmaking.CreateResult = Result.Fail;
+        scene.Lobby.StartHost();
+        SteamMatchmaking.CreateResult = Result.OK;
         Assert.Contains("Lobby could not be created! Fail", log.ToString());
+        Assert.Null(scene.Lobby.CurrentLobby);
+        Assert.Equal((false, 1f), (scene.Network.IsHost, scene.Buttons.alpha));
     }
 
     [Fact]
@@ -170,6 +175,7 @@ public class LobbyTests : IDisposable
         scene.Network.OnClientDisconnectCallback(0);
         Assert.Single(lobby.Members);
         Assert.Empty(scene.Members);
+        Assert.Null(UnityEngine.Object.FindObjectOfType<UnityEngine.UI.RawImage>());
     }
 
     [Fact]
