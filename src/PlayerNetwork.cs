@@ -9,7 +9,7 @@ public class PlayerNetwork: NetworkBehaviour
     /// </summary>
     private NetworkVariable<int> randomNumber = new NetworkVariable<int>(1, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
     [SerializeField] private float moveSpeed = 3f;
-    private Vector3 _moveDir = new Vector3(0, 0, 0);
+    private Vector3 _moveDir = Vector3.zero;
     public override void OnNetworkSpawn()
     {
         randomNumber.OnValueChanged += (int previousValue, int newValue) =>
@@ -38,7 +38,6 @@ public class PlayerNetwork: NetworkBehaviour
 
     public void OnMove(InputAction.CallbackContext callback)
     {
-        Vector2 moveDir = callback.ReadValue<Vector2>();
-        _moveDir = moveDir;
+        _moveDir = callback.ReadValue<Vector2>();
     }
 }
