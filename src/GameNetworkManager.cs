@@ -158,9 +158,9 @@ public class GameNetworkManager : MonoBehaviour
      * 
      *  Logs who the invite came from
      */
-    private void OnLobbyInvite(Friend _friendSteamId, Lobby _lobby)
+    private void OnLobbyInvite(Friend _friend, Lobby _lobby)
     {
-        Debug.Log("You got an invite from " + _friendSteamId.Name, this);
+        Debug.Log("You got an invite from " + _friend.Name, this);
     }
 
     /*
