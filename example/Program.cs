@@ -1,5 +1,5 @@
 // The start: plays Unity's part (the scene, frames, input, quitting) and Steam's (users, lobbies,
-// invites) through the stand-ins in stubs/, and runs every job of the lobby scripts.
+// invites) through the stand-ins in stubs/, and runs all that the lobby scripts do.
 using System;
 using Steamworks;
 using Steamworks.Data;
