@@ -13,7 +13,8 @@ using static PlayerNetworkData.PlayerConnectionStatus;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// One test for each thing the scripts do, through the scene that the example builds; quitting after each test destroys it.
+/// One test for each thing the scripts do, through the scene that the example builds; quitting
+/// after each test destroys it.
 /// </summary>
 public class LobbyTests : IDisposable
 {
